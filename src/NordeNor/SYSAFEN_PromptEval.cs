@@ -1,0 +1,8 @@
+namespace NordeNor;
+
+public enum SYSAFEN_PromptEvalValidationMode
+{
+    ValidateOnly,
+
+    PersistRoundtrip
+}

@@ -1,0 +1,5 @@
+namespace NordeNor;
+
+public sealed record SYSAFEN_PromptEvalEvalResult(
+    bool Pass,
+    IReadOnlyList<string> FailedChecks);
