@@ -11,13 +11,13 @@ public sealed class SYSAFEN_WebsitePromptEvalTestExecutor
     private readonly SYSAFEN_WebsiteAiChatClient _client;
     private readonly SYSAFEN_PromptEvalValidationMode _validationMode;
     private readonly SYSAFEN_PromptEvalJsonlEventWriter _events;
-    private readonly SYSAFEN_PromptEvalArtifactStore _artifacts;
+    private readonly BBT_PromptEvalArtifactStore _artifacts;
 
     public SYSAFEN_WebsitePromptEvalTestExecutor(
         SYSAFEN_WebsiteAiChatClient client,
         SYSAFEN_PromptEvalValidationMode validationMode,
         SYSAFEN_PromptEvalJsonlEventWriter events,
-        SYSAFEN_PromptEvalArtifactStore artifacts)
+        BBT_PromptEvalArtifactStore artifacts)
     {
         _client = client ?? throw new ArgumentNullException(nameof(client));
         _validationMode = validationMode;
@@ -25,11 +25,11 @@ public sealed class SYSAFEN_WebsitePromptEvalTestExecutor
         _artifacts = artifacts ?? throw new ArgumentNullException(nameof(artifacts));
     }
 
-    public async Task<SYSAFEN_PromptEvalTestExecutionResult> ExecuteAsync(SYSAFEN_PromptEvalTestCase test)
+    public async Task<BBT_PromptEvalTestExecutionResult> ExecuteAsync(SYSAFEN_PromptEvalTestCase test)
     {
         if (test == null) throw new ArgumentNullException(nameof(test));
 
-        var testFolder = SYSAFEN_Slug.ToKey(test.TestName, "test");
+        var testFolder = BBT_Slug.ToKey(test.TestName, "test");
 
         await _events.WriteEventAsync("test_start", new { test = test.TestName, source = "website" });
         await _artifacts.WriteTextAsync($"{testFolder}/prompt.txt", test.Prompt);
@@ -46,17 +46,17 @@ public sealed class SYSAFEN_WebsitePromptEvalTestExecutor
         {
             await _events.WriteEventAsync("pipeline_step",
                 new { test = test.TestName, step = "website_call_failed", error = ex.Message });
-            return new SYSAFEN_PromptEvalTestExecutionResult(
+            return new BBT_PromptEvalTestExecutionResult(
                 TestName: test.TestName,
                 TestFolder: testFolder,
-                Ok: false,
-                PipelineOk: 0,
-                ExportedSpecJson: null,
-                PipelineResult: null,
+                PreflightOk: false,
+                Attempt: 0,
+                SpecJson: null,
+                Pipeline: null,
                 PreflightErrorCode: "WEBSITE_CALL_FAILED",
                 PreflightErrorMessage: ex.Message,
-                Canonicalizations: 0,
-                AutoRepairs: 0);
+                CanonicalizationCount: 0,
+                AutoRepairCount: 0);
         }
 
         await _artifacts.WriteTextAsync($"{testFolder}/website_response.json", responseText);
@@ -191,17 +191,17 @@ public sealed class SYSAFEN_WebsitePromptEvalTestExecutor
                 preflightMsg = preflightErrorMessage
             });
 
-        return new SYSAFEN_PromptEvalTestExecutionResult(
+        return new BBT_PromptEvalTestExecutionResult(
             TestName: test.TestName,
             TestFolder: testFolder,
-            Ok: verdictOk,
-            PipelineOk: 0,
-            ExportedSpecJson: exportedSpecJson,
-            PipelineResult: null,
+            PreflightOk: verdictOk,
+            Attempt: 0,
+            SpecJson: exportedSpecJson,
+            Pipeline: null,
             PreflightErrorCode: preflightErrorCode,
             PreflightErrorMessage: preflightErrorMessage,
-            Canonicalizations: canonicalizations,
-            AutoRepairs: autoRepairs);
+            CanonicalizationCount: canonicalizations,
+            AutoRepairCount: autoRepairs);
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ public static class BBT_Program
 
         if (parsed.ListTests)
         {
-            var discoveredList = BBT_PromptEvalTestDiscovery.DiscoverTests(parsed.SuiteDirectory);
+            var discoveredList = SYSAFEN_PromptEvalTestDiscovery.DiscoverTests(parsed.SuiteDirectory);
             foreach (var test in discoveredList.OrderBy(x => x.TestName, StringComparer.OrdinalIgnoreCase))
             {
                 Console.WriteLine(test.TestName);
@@ -23,8 +23,8 @@ public static class BBT_Program
             return 0;
         }
 
-        var discovered = BBT_PromptEvalTestDiscovery.DiscoverTests(parsed.SuiteDirectory);
-        IReadOnlyList<BBT_PromptEvalTestCase> selected = discovered;
+        var discovered = SYSAFEN_PromptEvalTestDiscovery.DiscoverTests(parsed.SuiteDirectory);
+        IReadOnlyList<SYSAFEN_PromptEvalTestCase> selected = discovered;
 
         if (!string.IsNullOrWhiteSpace(parsed.SingleTestName))
         {
@@ -39,15 +39,15 @@ public static class BBT_Program
             return 1;
         }
 
-        var runId = BBT_PromptEvalRunId.NewRunId();
-        var runDirectory = BBT_PromptEvalPaths.EnsureRunDirectory(
+        var runId = SYSAFEN_PromptEvalRunId.NewRunId();
+        var runDirectory = SYSAFEN_PromptEvalPaths.EnsureRunDirectory(
             parsed.OutputDirectory,
             runId);
 
         var eventsPath = Path.Combine(runDirectory, "events.jsonl");
         var artifactStore = new BBT_PromptEvalArtifactStore(runDirectory);
 
-        await using var events = new BBT_PromptEvalJsonlEventWriter(runId, eventsPath);
+        await using var events = new SYSAFEN_PromptEvalJsonlEventWriter(runId, eventsPath);
 
         var meta = new
         {
@@ -72,17 +72,17 @@ public static class BBT_Program
         var pipelineMode = (parsed.PipelineMode ?? "intent").Trim().ToLowerInvariant();
         var validationMode = parsed.ValidationMode;
 
-        var evaluator = new BBT_PromptEvalEvaluator();
+        var evaluator = new SYSAFEN_PromptEvalEvaluator();
 
         BBT_OpenAiConfig openAiConfig = null;
         BBT_PromptEvalTestExecutor intentExecutor = null;
-        BBT_WebsitePromptEvalTestExecutor websiteExecutor = null;
+        SYSAFEN_WebsitePromptEvalTestExecutor websiteExecutor = null;
         HttpClient websiteHttpClient = null;
         HttpClient openAiHttpClient = null;
 
         if (pipelineMode == "intent")
         {
-            if (validationMode == BBT_PromptEvalValidationMode.PersistRoundtrip)
+            if (validationMode == SYSAFEN_PromptEvalValidationMode.PersistRoundtrip)
             {
                 Console.Error.WriteLine("Validation mode 'persist_roundtrip' is not supported for pipeline 'intent' yet. Use --pipeline website, or use --validation-mode validate_only.");
                 return 1;
@@ -91,8 +91,8 @@ public static class BBT_Program
             openAiHttpClient = new HttpClient();
 
             var openAiClient = new BBT_OpenAiResponsesClient(openAiHttpClient, openAiConfig);
-            var intentBuilder = new BBT_StrategySpecBuilderFromIntent();
-            var validationPipeline = new BBT_StrategySpecValidationPipeline();
+            var intentBuilder = new SYSAFEN_StrategySpecBuilderFromIntent();
+            var validationPipeline = new SYSAFEN_StrategySpecValidationPipeline();
 
             intentExecutor = new BBT_PromptEvalTestExecutor(
                 openAiClient,
@@ -104,11 +104,11 @@ public static class BBT_Program
         }
         else if (pipelineMode == "website")
         {
-            var config = BBT_WebsiteEvalConfig.Load(parsed);
-            websiteHttpClient = BBT_WebsiteAiChatClient.CreateHttpClientWithCookies();
+            var config = SYSAFEN_WebsiteEvalConfig.Load(parsed);
+            websiteHttpClient = SYSAFEN_WebsiteAiChatClient.CreateHttpClientWithCookies();
 
-            var client = new BBT_WebsiteAiChatClient(websiteHttpClient, config);
-            websiteExecutor = new BBT_WebsitePromptEvalTestExecutor(
+            var client = new SYSAFEN_WebsiteAiChatClient(websiteHttpClient, config);
+            websiteExecutor = new SYSAFEN_WebsitePromptEvalTestExecutor(
                 client,
                 validationMode,
                 events,
@@ -187,7 +187,7 @@ public static class BBT_Program
 
         await artifactStore.WriteTextAsync(
             "report.md",
-            BBT_PromptEvalReportWriter.BuildReportMarkdown(summary));
+            SYSAFEN_PromptEvalReportWriter.BuildReportMarkdown(summary));
 
         await events.WriteEventAsync("run_end", new
         {

@@ -6,7 +6,7 @@ namespace NordeNor
         bool PreflightOk,
         int Attempt,
         string? SpecJson,
-        BBT_SpecPipelineResult? Pipeline,
+        SYSAFEN_SpecPipelineResult? Pipeline,
         string? PreflightErrorCode,
         string? PreflightErrorMessage,
         int CanonicalizationCount,

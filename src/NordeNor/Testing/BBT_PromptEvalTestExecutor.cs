@@ -9,17 +9,17 @@ namespace NordeNor
     public sealed class BBT_PromptEvalTestExecutor
     {
         private readonly BBT_OpenAiResponsesClient _openAi;
-        private readonly BBT_StrategySpecBuilderFromIntent _builder;
-        private readonly BBT_StrategySpecValidationPipeline _validator;
-        private readonly BBT_PromptEvalJsonlEventWriter _events;
+        private readonly SYSAFEN_StrategySpecBuilderFromIntent _builder;
+        private readonly SYSAFEN_StrategySpecValidationPipeline _validator;
+        private readonly SYSAFEN_PromptEvalJsonlEventWriter _events;
         private readonly BBT_PromptEvalArtifactStore _artifacts;
         private readonly BBT_OpenAiConfig _openAiConfig;
 
         public BBT_PromptEvalTestExecutor(
             BBT_OpenAiResponsesClient openAi,
-            BBT_StrategySpecBuilderFromIntent builder,
-            BBT_StrategySpecValidationPipeline validator,
-            BBT_PromptEvalJsonlEventWriter events,
+            SYSAFEN_StrategySpecBuilderFromIntent builder,
+            SYSAFEN_StrategySpecValidationPipeline validator,
+            SYSAFEN_PromptEvalJsonlEventWriter events,
             BBT_PromptEvalArtifactStore artifacts,
             BBT_OpenAiConfig openAiConfig)
         {
@@ -31,7 +31,7 @@ namespace NordeNor
             _openAiConfig = openAiConfig ?? throw new ArgumentNullException(nameof(openAiConfig));
         }
 
-        public async Task<BBT_PromptEvalTestExecutionResult> ExecuteAsync(BBT_PromptEvalTestCase test)
+        public async Task<BBT_PromptEvalTestExecutionResult> ExecuteAsync(SYSAFEN_PromptEvalTestCase test)
         {
             if (test == null) throw new ArgumentNullException(nameof(test));
 
@@ -41,7 +41,7 @@ namespace NordeNor
 
             string? lastIntentJsonText = null;
             string? lastSpecJson = null;
-            BBT_SpecPipelineResult? lastPipelineResult = null;
+            SYSAFEN_SpecPipelineResult? lastPipelineResult = null;
             var lastAttempt = 0;
 
             var lastDslPreflightErrors = new List<string>();
@@ -277,7 +277,7 @@ namespace NordeNor
                 $"Prompt:\n{prompt}";
         }
 
-        private static string BuildRepairIntentPrompt(string originalPrompt, string previousIntentJson, BBT_SpecPipelineResult? lastPipeline, IReadOnlyList<string> dslPreflightErrors)
+        private static string BuildRepairIntentPrompt(string originalPrompt, string previousIntentJson, SYSAFEN_SpecPipelineResult? lastPipeline, IReadOnlyList<string> dslPreflightErrors)
         {
             var code = lastPipeline?.PreflightErrorCode ?? lastPipeline?.ParseErrorCode ?? "UNKNOWN_ERROR";
             var msg = lastPipeline?.PreflightErrorMessage ?? lastPipeline?.ParseErrorMessage ?? "Unknown error.";

@@ -6,7 +6,7 @@ public sealed class SYSAFEN_PromptEvalEvaluator
 {
     public SYSAFEN_PromptEvalEvalResult Evaluate(
         SYSAFEN_PromptEvalTestCase testCase,
-        SYSAFEN_PromptEvalTestExecutionResult execution)
+        BBT_PromptEvalTestExecutionResult execution)
     {
         if (testCase == null)
         {

@@ -15,7 +15,7 @@ public static class SYSAFEN_PromptEvalReportWriter
         using var doc = JsonDocument.Parse(summaryJson);
         var root = doc.RootElement;
 
-        var runId = root.TryGetProperty("run_id", out var runIdEl) && runIdEl.ValueKind == JsonValueKind.String
+        var runId = root.TryGetProperty("runId", out var runIdEl) && runIdEl.ValueKind == JsonValueKind.String
             ? runIdEl.GetString() ?? ""
             : "";
         var model = root.TryGetProperty("model", out var modelEl) && modelEl.ValueKind == JsonValueKind.String

@@ -5,7 +5,7 @@ namespace NordeNor;
 
 public sealed class SYSAFEN_StrategySpecBuilderFromIntent
 {
-    public (string specJson, IReadOnlyList<string> notes) Build(SYSAFEN_StrategyIntentV1 intent)
+    public (string specJson, IReadOnlyList<string> notes) Build(BBT_StrategyIntentV1 intent)
     {
         if (intent == null) throw new ArgumentNullException(nameof(intent));
         var notes = new List<string>();
@@ -25,7 +25,7 @@ public sealed class SYSAFEN_StrategySpecBuilderFromIntent
         }
         symbol = symbol.ToUpperInvariant();
 
-        var strategyKey = SYSAFEN_Slug.ToKey(strategyName, "s1");
+        var strategyKey = BBT_Slug.ToKey(strategyName, "s1");
 
         var indicators = new List<Dictionary<string, object?>>();
         string gateKey;
@@ -158,7 +158,7 @@ public sealed class SYSAFEN_StrategySpecBuilderFromIntent
         };
     }
 
-    private static Dictionary<string, object?> BuildScheduleTrigger(SYSAFEN_StrategyIntentV1 intent, string indicatorKey, List<string> notes)
+    private static Dictionary<string, object?> BuildScheduleTrigger(BBT_StrategyIntentV1 intent, string indicatorKey, List<string> notes)
     {
         var s = intent.Schedule;
         var fromDate = s?.FromDate ?? intent.BacktestStartDate;

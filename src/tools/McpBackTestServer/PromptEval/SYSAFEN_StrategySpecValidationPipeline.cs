@@ -12,7 +12,7 @@ public sealed class SYSAFEN_StrategySpecValidationPipeline
         string specJson,
         string testName,
         SYSAFEN_PromptEvalJsonlEventWriter events,
-        SYSAFEN_PromptEvalArtifactStore artifacts)
+        BBT_PromptEvalArtifactStore artifacts)
     {
         if (events == null) throw new ArgumentNullException(nameof(events));
         if (artifacts == null) throw new ArgumentNullException(nameof(artifacts));
