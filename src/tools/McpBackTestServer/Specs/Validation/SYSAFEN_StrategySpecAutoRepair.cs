@@ -25,7 +25,7 @@ public static class SYSAFEN_StrategySpecAutoRepair
         var root = JsonNode.Parse(repairedJson);
         foreach (var fix in preflight.FixSuggestions)
         {
-            var segments = fix.Path.TrimStart('/').Split('/').Select(s => s.Replace("~1", "/").Replace("~0", "~")).ToArray();
+            var segments = fix.Path.TrimStart('/').Split('/');
             var parent = root;
             foreach (var segment in segments[..^1])
             {
