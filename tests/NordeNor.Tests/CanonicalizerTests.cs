@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using static NordeNor.Tests.SpecValidationTests;
 
@@ -99,5 +100,20 @@ public sealed class CanonicalizerTests
         var final = JsonNode.Parse(repaired.RepairedSpecJson!)!;
         Assert.Single(final["triggers"]!.AsArray());
         Assert.Equal("15:45", (string?)final["leg_groups"]![0]!["early_exit"]!["time_of_day"]);
+    }
+
+    [Fact]
+    public void ExitTimeTriggerMovedAfterRepair_ReportsThePreflightErrorOfTheReturnedSpec()
+    {
+        var spec = BuiltSpec();
+        spec["leg_groups"] = new JsonArray(JsonNode.Parse("""{"key":"lg_main"}"""));
+        spec["triggers"]!.AsArray().Insert(0, JsonNode.Parse("""{"key":"t_exit","type":"exit_time","time_of_day":"15.45","leg_group_key":"lg_main"}"""));
+        Trigger(spec, 1)["times_of_day"] = new JsonArray();
+
+        var result = Execute(spec);
+
+        Assert.Equal("PREFLIGHT_INVALID_TIME_OF_DAY", result.PreflightErrorCode);
+        Assert.Single(JsonNode.Parse(result.RepairedSpecJson!)!["triggers"]!.AsArray());
+        Assert.Contains("\"path\":\"/triggers/0/times_of_day\"", JsonSerializer.Serialize(result.PreflightErrorDetails));
     }
 }

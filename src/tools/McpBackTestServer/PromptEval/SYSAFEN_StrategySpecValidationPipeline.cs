@@ -162,11 +162,7 @@ public sealed class SYSAFEN_StrategySpecValidationPipeline
                     spec = exitCanonSpec;
                     repairedSpecJson = exitCanonRaw;
 
-                    var pf2 = _preflightValidator.Validate(spec);
-                    if (pf2.IsOk)
-                    {
-                        pf = pf2;
-                    }
+                    pf = _preflightValidator.Validate(spec);
                 }
             }
 
@@ -178,11 +174,7 @@ public sealed class SYSAFEN_StrategySpecValidationPipeline
                     spec = partialCanonSpec;
                     repairedSpecJson = partialCanonRaw;
 
-                    var pf2 = _preflightValidator.Validate(spec);
-                    if (pf2.IsOk)
-                    {
-                        pf = pf2;
-                    }
+                    pf = _preflightValidator.Validate(spec);
                 }
             }
         }
