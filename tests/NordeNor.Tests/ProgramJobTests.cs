@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text.Json;
 using NordeNor;
 
@@ -58,6 +59,7 @@ public sealed class ProgramJobTests : IClassFixture<StandInsFixture>
         Environment.SetEnvironmentVariable("OPENAI_API_KEY", "test-openai-key");
         Environment.SetEnvironmentVariable("OPENAI_MODEL", "stand-in");
         Environment.SetEnvironmentVariable("OPENAI_BASE_URL", StandInsFixture.BaseUrl + "/v1");
+        Environment.SetEnvironmentVariable("OPENAI_TEMPERATURE", "0.2");
         Environment.SetEnvironmentVariable("SYSAFEN_MCP_URL", StandInsFixture.BaseUrl + "/mcp/tools/call");
         Environment.SetEnvironmentVariable("SYSAFEN_MCP_API_KEY", "test-mcp-key");
     }
@@ -83,6 +85,7 @@ public sealed class ProgramJobTests : IClassFixture<StandInsFixture>
     [Fact]
     public async Task IntentPipeline_PassesTheSampleSuiteAndWritesTheRun()
     {
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var (code, runDir) = await RunSuiteAsync(SampleSuite);
 
         Assert.Equal(0, code);
@@ -91,7 +94,9 @@ public sealed class ProgramJobTests : IClassFixture<StandInsFixture>
             Assert.True(File.Exists(Path.Combine(runDir, file)), file);
         }
 
-        Assert.Contains($"- **run_id**: `{Path.GetFileName(runDir)}`", File.ReadAllText(Path.Combine(runDir, "report.md")));
+        var report = File.ReadAllText(Path.Combine(runDir, "report.md"));
+        Assert.Contains($"- **run_id**: `{Path.GetFileName(runDir)}`", report);
+        Assert.Contains("- **temperature**: `0.2`", report);
         var repaired = Results(runDir).Single(r => r.GetProperty("test_name").GetString() == "time_written_with_dot");
         Assert.Equal(1, repaired.GetProperty("auto_repairs_count").GetInt32());
     }

@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace NordeNor;
 
 /// <summary>
@@ -56,7 +58,9 @@ public sealed class BBT_OpenAiConfig
 
         var temperature = 0.7m;
         var temperatureRaw = (Environment.GetEnvironmentVariable("OPENAI_TEMPERATURE") ?? string.Empty).Trim();
-        if (temperatureRaw.Length > 0 && decimal.TryParse(temperatureRaw, out var parsedTemperature))
+        if (temperatureRaw.Length > 0 &&
+            (decimal.TryParse(temperatureRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedTemperature) ||
+             decimal.TryParse(temperatureRaw, out parsedTemperature)))
         {
             temperature = parsedTemperature;
         }
