@@ -156,8 +156,8 @@ public sealed class SYSAFEN_WebsitePromptEvalTestExecutor
                 verdictOk = dryRun.Ok;
                 if (!verdictOk)
                 {
-                    preflightErrorCode = dryRun.Error_code ?? "DRY_RUN_PREFLIGHT_FAILED";
-                    preflightErrorMessage = dryRun.Error_message ?? "dry_run_apply_strategy_spec failed.";
+                    preflightErrorCode = dryRun.ErrorCode ?? "DRY_RUN_PREFLIGHT_FAILED";
+                    preflightErrorMessage = dryRun.ErrorMessage ?? "dry_run_apply_strategy_spec failed.";
                 }
                 else
                 {
@@ -207,7 +207,7 @@ public sealed class SYSAFEN_WebsitePromptEvalTestExecutor
     /// <summary>
     /// Validates the exported spec with MCP <c>dry_run_apply_strategy_spec</c> (persist = false).
     /// </summary>
-    private async Task<(bool Ok, string? Error_code, string? Error_message, string RawJson)>
+    private async Task<(bool Ok, string? ErrorCode, string? ErrorMessage, string RawJson)>
         DryRunApplyStrategySpecAsync(string specJson)
     {
         if (string.IsNullOrWhiteSpace(specJson))
@@ -261,25 +261,25 @@ public sealed class SYSAFEN_WebsitePromptEvalTestExecutor
         return new(false, "MCP_DRY_RUN_PARSE_FAILED", "Could not parse MCP dry_run_apply_strategy_spec response.", txt);
     }
 
-    private static (bool Ok, string? Error_code, string? Error_message, string RawJson)
+    private static (bool Ok, string? ErrorCode, string? ErrorMessage, string RawJson)
         ParseToolResultObject(JsonElement resultObj, string rawJson)
     {
         var ok = resultObj.TryGetProperty("ok", out var okEl)
                  && (okEl.ValueKind == JsonValueKind.True || okEl.ValueKind == JsonValueKind.False)
                  && okEl.GetBoolean();
-        string? ec = null;
-        string? em = null;
-        if (!ok && resultObj.TryGetProperty("error", out var ee) && ee.ValueKind == JsonValueKind.Object)
+        string? errorCode = null;
+        string? errorMessage = null;
+        if (!ok && resultObj.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.Object)
         {
-            ec = ee.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String
+            errorCode = error.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String
                 ? c.GetString()
                 : null;
-            em = ee.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String
+            errorMessage = error.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String
                 ? m.GetString()
                 : null;
         }
 
-        return (ok, ec, em, rawJson);
+        return (ok, errorCode, errorMessage, rawJson);
     }
 
     private static bool TryParseJsonObject(string text, out JsonElement obj)
