@@ -10,14 +10,14 @@ public sealed class SYSAFEN_StrategySpecValidationPipeline
 
     public async Task<SYSAFEN_SpecPipelineResult> ExecuteWithLoggingAsync(
         string specJson,
-        string testName,
+        string testFolder,
         SYSAFEN_PromptEvalJsonlEventWriter events,
         BBT_PromptEvalArtifactStore artifacts)
     {
         if (events == null) throw new ArgumentNullException(nameof(events));
         if (artifacts == null) throw new ArgumentNullException(nameof(artifacts));
 
-        await events.WriteEventAsync("pipeline_step", new { test = testName, step = "spec_parse_start" });
+        await events.WriteEventAsync("pipeline_step", new { test = testFolder, step = "spec_parse_start" });
 
         var result = Execute(specJson);
 
@@ -25,7 +25,7 @@ public sealed class SYSAFEN_StrategySpecValidationPipeline
         {
             await events.WriteEventAsync("pipeline_step", new
             {
-                test = testName,
+                test = testFolder,
                 step = "spec_parse_error",
                 parse_error_code = result.ParseErrorCode,
                 parse_error_message = result.ParseErrorMessage,
@@ -35,12 +35,12 @@ public sealed class SYSAFEN_StrategySpecValidationPipeline
             return result;
         }
 
-        await artifacts.WriteTextAsync($"{testName}/canonical_spec.json", result.CanonicalSpecJson ?? string.Empty);
-        await artifacts.WriteTextAsync($"{testName}/repaired_spec.json", result.RepairedSpecJson ?? string.Empty);
+        await artifacts.WriteTextAsync($"{testFolder}/canonical_spec.json", result.CanonicalSpecJson ?? string.Empty);
+        await artifacts.WriteTextAsync($"{testFolder}/repaired_spec.json", result.RepairedSpecJson ?? string.Empty);
 
         await events.WriteEventAsync("pipeline_step", new
         {
-            test = testName,
+            test = testFolder,
             step = "spec_pipeline_done",
             preflight_ok = result.PreflightOk,
             canonicalizations = result.Canonicalizations,
