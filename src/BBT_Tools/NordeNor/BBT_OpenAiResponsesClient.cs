@@ -111,7 +111,7 @@ public sealed class BBT_OpenAiResponsesClient
                 $"OpenAI Responses API error: HTTP {(int)response.StatusCode} {response.ReasonPhrase}. Body: {responseJson}");
         }
 
-        TryExtractOutputJsonText(responseJson, out var outputJsonText, out var extractError);
+        TryExtractOutputJsonText(responseJson, out var outputJsonText, out _);
 
         return new BBT_OpenAiIntentCallResult(
             requestJson,
