@@ -57,7 +57,7 @@ public sealed class SYSAFEN_StrategySpecBuilderFromIntent
                     }
                 }
 
-                var ddict = new Dictionary<string, object?>
+                var indicator = new Dictionary<string, object?>
                 {
                     ["key"] = key,
                     ["kind"] = "dsl",
@@ -67,10 +67,10 @@ public sealed class SYSAFEN_StrategySpecBuilderFromIntent
 
                 if (ind.Expect != null)
                 {
-                    ddict["expect"] = ind.Expect.Value;
+                    indicator["expect"] = ind.Expect.Value;
                 }
 
-                indicators.Add(ddict);
+                indicators.Add(indicator);
             }
 
             if (indicators.Count == 0)
