@@ -129,7 +129,7 @@ namespace NordeNor
 
                     normalizedDslIndicators.Add(new BBT_StrategyIntentDslIndicatorV1
                     {
-                        Key = (dslIndicator.Key ?? String.Empty).Trim(),
+                        Key = key,
                         Name = (dslIndicator.Name ?? String.Empty).Trim(),
                         Expect = dslIndicator.Expect,
                         DslJson = doc.RootElement.Clone()
